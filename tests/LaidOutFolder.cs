@@ -17,17 +17,25 @@ internal sealed class LaidOutFolder : IDisposable
         Folder = Path.Combine(Path.GetTempPath(), "broadcast-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Folder);
         File.Copy(typeof(Launcher).Assembly.Location, FileIn("BroadcastStation.exe"));
-        Assert(RunProcess(Path.Combine(FindStubs(), "layout"), "\"" + Folder + "\"", Folder) == 0, "stubs/layout failed");
+        if (RunProcess(Path.Combine(FindStubs(), "layout"), "\"" + Folder + "\"", Folder) != 0)
+        {
+            throw new InvalidOperationException("stubs/layout failed");
+        }
         Port = TestPages.FreePort();
         WriteEnv(env);
     }
 
-    internal string Folder { get; private set; }
-
     [DllImport("libc", SetLastError = true)]
     private static extern int readlink(string path, byte[] buffer, int size);
 
+    internal string Folder { get; private set; }
+
     internal int Port { get; private set; }
+
+    internal string NodePath
+    {
+        get { return FileIn(Path.Combine("runtime", "node.exe")); }
+    }
 
     internal string FileIn(string name)
     {
@@ -46,17 +54,13 @@ internal sealed class LaidOutFolder : IDisposable
 
     internal Process Start(string fileName, string arguments)
     {
-        ProcessStartInfo info = new ProcessStartInfo(fileName, arguments);
-        info.WorkingDirectory = Folder;
-        info.UseShellExecute = false;
-        return Process.Start(info);
+        return StartIn(fileName, arguments, Folder);
     }
 
     /// <summary>The live processes whose image is this folder's runtime/node.exe.</summary>
     internal List<int> NodeProcesses()
     {
         List<int> result = new List<int>();
-        string nodePath = FileIn(Path.Combine("runtime", "node.exe"));
         foreach (string directory in Directory.GetDirectories("/proc"))
         {
             int pid;
@@ -66,7 +70,7 @@ internal sealed class LaidOutFolder : IDisposable
             }
             byte[] target = new byte[4096];
             int length = readlink(Path.Combine(directory, "exe"), target, target.Length);
-            if (length > 0 && Encoding.UTF8.GetString(target, 0, length) == nodePath)
+            if (length > 0 && Encoding.UTF8.GetString(target, 0, length) == NodePath)
             {
                 result.Add(pid);
             }
@@ -90,10 +94,7 @@ internal sealed class LaidOutFolder : IDisposable
 
     internal static int RunProcess(string fileName, string arguments, string workingDirectory)
     {
-        ProcessStartInfo info = new ProcessStartInfo(fileName, arguments);
-        info.WorkingDirectory = workingDirectory;
-        info.UseShellExecute = false;
-        using (Process process = Process.Start(info))
+        using (Process process = StartIn(fileName, arguments, workingDirectory))
         {
             if (!process.WaitForExit(60000))
             {
@@ -135,11 +136,11 @@ internal sealed class LaidOutFolder : IDisposable
         return Path.Combine(directory.FullName, "stubs");
     }
 
-    private static void Assert(bool condition, string message)
+    private static Process StartIn(string fileName, string arguments, string workingDirectory)
     {
-        if (!condition)
-        {
-            throw new InvalidOperationException(message);
-        }
+        ProcessStartInfo info = new ProcessStartInfo(fileName, arguments);
+        info.WorkingDirectory = workingDirectory;
+        info.UseShellExecute = false;
+        return Process.Start(info);
     }
 }

@@ -68,7 +68,7 @@ public class ServiceStartTests
     {
         using (LaidOutFolder folder = new LaidOutFolder("APP_MODE=SERVER"))
         {
-            string node = folder.FileIn(Path.Combine("runtime", "node.exe"));
+            string node = folder.NodePath;
             File.Move(node, node + ".moved");
             Assert.Equal(1, folder.Run("--silent"));
             File.Move(node + ".moved", node);

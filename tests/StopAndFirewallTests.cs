@@ -32,7 +32,7 @@ public class StopAndFirewallTests
     public void Stop_kills_our_node_when_it_does_not_answer()
     {
         using (LaidOutFolder folder = new LaidOutFolder("APP_MODE=SERVER"))
-        using (Process node = folder.Start(folder.FileIn(Path.Combine("runtime", "node.exe")), "-e \"setInterval(function () {}, 1000)\""))
+        using (Process node = folder.Start(folder.NodePath, "-e \"setInterval(function () {}, 1000)\""))
         {
             Assert.Equal(0, folder.Run("--stop --silent"));
             Assert.True(node.WaitForExit(5000));
