@@ -36,6 +36,12 @@ internal sealed class DesktopWindow : Form
         this.endpoint = endpoint;
         Text = "校园广播";
         StartPosition = FormStartPosition.CenterScreen;
+        // The web view's own window takes the hit tests of all it covers, so a normal window keeps
+        // a rim of ResizeBorderWidth uncovered, where WndProc turns hit tests into resize edges.
+        Resize += delegate
+        {
+            Padding = WindowState == FormWindowState.Normal ? new Padding(ResizeBorderWidth) : Padding.Empty;
+        };
         MinimumSize = ComputeMinimumSize();
         // Opens at no less than 1440x900, and never smaller than the minimum size.
         Size = new System.Drawing.Size(Math.Max(1440, MinimumSize.Width), Math.Max(900, MinimumSize.Height));

@@ -343,15 +343,14 @@ internal static class Launcher
             }
         }
 
-        // A graceful shutdown is requested only when the service answers. Force-killing follows
-        // only for targets still alive after the wait.
+        // A graceful shutdown is requested, and waited for, only when the service answers.
+        // Force-killing follows only for targets still alive after the wait.
         bool healthyBefore = IsHealthy(port);
         if (healthyBefore)
         {
             RequestGracefulShutdown(port);
+            WaitForTargetsExit(targets, expectedNodePath, 8000);
         }
-
-        WaitForTargetsExit(targets, expectedNodePath, port, 8000);
 
         if (targets.Count > 0)
         {
@@ -374,7 +373,7 @@ internal static class Launcher
                     TaskKillTree(pid, true);
                 }
             }
-            WaitForTargetsExit(targets, expectedNodePath, port, 6000);
+            WaitForTargetsExit(targets, expectedNodePath, 6000);
         }
 
         // The outcome is judged by the health check, not by the kill results. The pid file is
@@ -444,7 +443,6 @@ internal static class Launcher
     private static void WaitForTargetsExit(
         HashSet<int> targets,
         string expectedNodePath,
-        int port,
         int timeoutMs)
     {
         // Polls every 200 ms, so a timeout of 8000 gives at most 40 rounds.
@@ -453,9 +451,9 @@ internal static class Launcher
             // Drops PIDs that no longer map to our node.exe: exited processes, and PIDs reused by
             // another image. The later kill loop then only touches our own server.
             targets.RemoveWhere(delegate (int pid) { return !IsOurNodeProcess(pid, expectedNodePath); });
-            // Stops early once every target is gone or the health check fails. A server that no
-            // longer answers is treated as stopped, even if a process is still winding down.
-            if (targets.Count == 0 || !IsHealthy(port))
+            // Stops early only once every target is gone. A server that no longer answers may still
+            // be closing its database connections, so it is not treated as stopped.
+            if (targets.Count == 0)
             {
                 return;
             }

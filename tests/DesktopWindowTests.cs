@@ -135,6 +135,8 @@ public class DesktopWindowTests
             WithWindow(pages.Endpoint, FormWindowState.Normal, delegate (DesktopWindow window, WebView2 view)
             {
                 Assert.NotEqual(Screen.PrimaryScreen.WorkingArea, window.Bounds);
+                // The control under a point takes its hit tests, so the rim must show the form.
+                Assert.Null(window.GetChildAtPoint(new System.Drawing.Point(0, window.ClientSize.Height / 2), GetChildAtPointSkip.Invisible));
                 view.CoreWebView2.RaiseWebMessageReceived("window-toggle-maximize");
                 Assert.True(PumpUntil(delegate { return window.Bounds == Screen.PrimaryScreen.WorkingArea; }), "not maximized");
                 view.CoreWebView2.RaiseWebMessageReceived("window-minimize");

@@ -40,6 +40,24 @@ public class StopAndFirewallTests
     }
 
     [Fact]
+    public void Stop_waits_while_the_service_closes_down_after_it_stops_answering()
+    {
+        // Stops listening on the shutdown request, then exits after a second of closing down.
+        string service = "const s = require('http').createServer(function (q, r) { r.end(JSON.stringify({ dataService: 1 }));"
+            + " if (q.method === 'POST') { s.close(); s.closeAllConnections();"
+            + " setTimeout(function () { require('fs').writeFileSync('closed', ''); process.exit(0); }, 1000); } }).listen({0}, '127.0.0.1')";
+        using (LaidOutFolder folder = new LaidOutFolder("APP_MODE=SERVER"))
+        using (Process node = folder.Start(folder.NodePath, "-e \"" + service.Replace("{0}", folder.Port.ToString()) + "\""))
+        {
+            for (int tries = 0; tries < 20 && folder.Run("--health") != 0; tries++)
+            {
+            }
+            Assert.Equal(0, folder.Run("--stop --silent"));
+            Assert.True(File.Exists(folder.FileIn("closed")), "the service was killed before it closed down");
+        }
+    }
+
+    [Fact]
     public void Server_start_adds_the_lan_rule_again_for_a_new_port()
     {
         using (LaidOutFolder folder = new LaidOutFolder("APP_MODE=SERVER"))
