@@ -47,11 +47,9 @@ public class StopAndFirewallTests
             + " if (q.method === 'POST') { s.close(); s.closeAllConnections();"
             + " setTimeout(function () { require('fs').writeFileSync('closed', ''); process.exit(0); }, 1000); } }).listen({0}, '127.0.0.1')";
         using (LaidOutFolder folder = new LaidOutFolder("APP_MODE=SERVER"))
-        using (Process node = folder.Start(folder.NodePath, "-e \"" + service.Replace("{0}", folder.Port.ToString()) + "\""))
         {
-            for (int tries = 0; tries < 20 && folder.Run("--health") != 0; tries++)
-            {
-            }
+            File.WriteAllText(folder.FileIn("app.js"), service.Replace("{0}", folder.Port.ToString()));
+            Assert.Equal(0, folder.Run("--silent"));
             Assert.Equal(0, folder.Run("--stop --silent"));
             Assert.True(File.Exists(folder.FileIn("closed")), "the service was killed before it closed down");
         }
