@@ -354,7 +354,7 @@ internal static class Launcher
 
         if (targets.Count > 0)
         {
-            bool elevationHintShown = false;
+            bool elevationTried = false;
             foreach (int pid in targets.ToList())
             {
                 if (!IsProcessAlive(pid))
@@ -367,9 +367,9 @@ internal static class Launcher
                 }
                 // Elevation is tried at most once per stop, and only when messages are allowed, so
                 // a silent stop never raises a UAC prompt.
-                if (showMessage && !elevationHintShown)
+                if (showMessage && !elevationTried)
                 {
-                    elevationHintShown = true;
+                    elevationTried = true;
                     TaskKillTree(pid, true);
                 }
             }
