@@ -53,7 +53,7 @@ internal static class Launcher
                     return 0;
                 }
 
-                int healthPort = ReadPort(Path.Combine(GetAppDirectory(), ".env"));
+                int healthPort = ReadPort(envPath);
                 return IsHealthy(healthPort) ? 0 : 1;
             }
 
@@ -111,7 +111,7 @@ internal static class Launcher
                 {
                     return 1;
                 }
-                int port = ReadPort(Path.Combine(GetAppDirectory(), ".env"));
+                int port = ReadPort(envPath);
                 Application.Run(new DesktopWindow("http://127.0.0.1:" + port + "/"));
                 GC.KeepAlive(mutex);
                 return 0;
