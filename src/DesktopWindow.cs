@@ -51,8 +51,7 @@ internal sealed class DesktopWindow : Form
         // the taskbar.
         ApplyMaximizedBounds();
         WindowState = FormWindowState.Maximized;
-        Microsoft.Win32.SystemEvents.DisplaySettingsChanged +=
-            new EventHandler(this.OnDisplaySettingsChanged);
+        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         try
         {
             // ES_CONTINUOUS | ES_SYSTEM_REQUIRED
@@ -67,8 +66,7 @@ internal sealed class DesktopWindow : Form
         {
             try
             {
-                Microsoft.Win32.SystemEvents.DisplaySettingsChanged -=
-                    new EventHandler(this.OnDisplaySettingsChanged);
+                Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
             }
             catch
             {
@@ -102,7 +100,7 @@ internal sealed class DesktopWindow : Form
             Visible = false,
             CreationProperties = new CoreWebView2CreationProperties
             {
-                UserDataFolder = System.IO.Path.Combine(
+                UserDataFolder = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "校园广播",
                     "WebView2"
